@@ -81,7 +81,7 @@ namespace GarteDor.Client
 
             // The public endpoint is queried on the same socket the link uses, so the mapped port
             // matches the one peers will punch to.
-            _public = Stun.Query(udp, "stun.l.google.com", 19302, 3000);
+            _public = Stun.Query(udp, Get(opts, "stun", "stun.l.google.com"), 19302, 3000);
             _link.Start();
 
             var sig = new Signaling(signaling, room, "guest", 443);

@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+
+namespace GarteDor.Common
+{
+    // Candidats "ip:port" pour le hole-punch : chaque IPv4 locale hors bouclage, puis l'adresse publique vue par STUN.
+    public static class Candidates
+    {
+        public static List<string> Build(int port, IPEndPoint pub)
+        {
+            var l = new List<string>();
+            try { l = Dns.GetHostAddresses(Dns.GetHostName()).Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).Select(a => a + ":" + port).ToList(); } catch { }
+            if (pub != null && !l.Contains(pub.ToString())) l.Add(pub.ToString());
+            return l;
+        }
+
+        // null sauf pour "ip:port" écrit en entier (pas "1.2:80")
+        public static IPEndPoint Parse(string s)
+        {
+            int i = s == null ? -1 : s.LastIndexOf(':'), port; IPAddress a;
+            return i > 0 && IPAddress.TryParse(s.Substring(0, i), out a) && int.TryParse(s.Substring(i + 1), out port) && port > 0 && port < 65536
+                && new IPEndPoint(a, port).ToString() == s ? new IPEndPoint(a, port) : null;
+        }
+    }
+}
