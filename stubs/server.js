@@ -29,7 +29,7 @@ function ffmpeg(kind, head, ...args) {
 function stream() {
   ffmpeg(3, Buffer.alloc(0), 'sine=f=440:r=48000', '-ac', '2', '-f', 's16le');
   // H.264: width and height (320x240), big-endian 16-bit, then Annex-B
-  if (h264) ffmpeg(4, Buffer.from([1, 64, 0, 240]), 'testsrc=s=320x240:r=15', '-pix_fmt', 'yuv420p', '-tune', 'zerolatency', '-f', 'h264');
+  if (h264) ffmpeg(4, Buffer.from([1, 64, 0, 240]), 'testsrc=s=320x240:r=15', '-tune', 'zerolatency', '-f', 'h264');
   else ffmpeg(2, null, 'testsrc=s=320x240:r=15', '-f', 'mjpeg');
 }
 

@@ -58,7 +58,7 @@ namespace GarteDor.Client
         void Show(Image img) { Ui(() => { var old = _pic.Image; _pic.Image = img; old?.Dispose(); Interlocked.Increment(ref _shown); }); }
         public void SetStatus(string s) { Ui(() => _status.Text = s); }
 
-        // depuis les threads réseau, via le thread de l'interface une fois la fenêtre créée
+        // via le thread de l'interface une fois la fenêtre créée
         void Ui(Action a) { try { if (IsHandleCreated) BeginInvoke(a); else a(); } catch { } }
     }
 }

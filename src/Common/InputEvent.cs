@@ -1,6 +1,6 @@
 namespace GarteDor.Common
 {
-    // Entrée souris/clavier pour l'hôte : [type][x][y][code], x, y et code en 16 bits big-endian.
+    // Entrée pour l'hôte : [type][x][y][code], x, y et code en 16 bits big-endian
     public sealed class InputEvent
     {
         public InputKind Kind;

@@ -56,7 +56,7 @@ namespace GarteDor.Common
                 if (n < 0 || !Tag(d, n + 1).SequenceEqual(d.Skip(n + 1))) OnLog?.Invoke("datagramme rejeté de " + from + " (mot de passe différent ?)");
                 else if (kind == Frame.Punch)
                 {
-                    // une sonde vide reçoit une réponse (un octet 0), qui n'est pas renvoyée ; l'émetteur devient le pair
+                    // sonde vide : réponse d'un octet 0, jamais renvoyée ; l'émetteur devient le pair
                     if (n == 0) Send(Frame.Punch, new byte[1], from);
                     bool first = _peer == null;
                     _peer = from;

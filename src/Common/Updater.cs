@@ -22,7 +22,7 @@ namespace GarteDor.Common
                 File.Move(exe, exe + ".old");
                 File.Move(exe + ".new", exe);
             }
-            catch (Exception e) { log?.Invoke("mise à jour impossible : " + e.Message); }
+            catch (Exception e) { log?.Invoke("mise à jour : " + e.Message); }
         }
     }
 }
