@@ -20,8 +20,9 @@ namespace GarteDor.Common
         public static IPEndPoint Parse(string s)
         {
             int i = s == null ? -1 : s.LastIndexOf(':'), port; IPAddress a;
-            return i > 0 && IPAddress.TryParse(s.Substring(0, i), out a) && int.TryParse(s.Substring(i + 1), out port) && port > 0 && port < 65536
-                && new IPEndPoint(a, port).ToString() == s ? new IPEndPoint(a, port) : null;
+            if (i < 1 || !IPAddress.TryParse(s.Substring(0, i), out a) || !int.TryParse(s.Substring(i + 1), out port) || port < 1 || port > 65535) return null;
+            var ep = new IPEndPoint(a, port);
+            return ep.ToString() == s ? ep : null;
         }
     }
 }
