@@ -58,7 +58,7 @@ public class Tests
     public void H264DecoderGivesWholeBgrFrames()
     {
         var h264 = new MemoryStream(); byte[] frame = null;
-        Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i testsrc=s=64x48 -frames 5 -f h264 -") { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.BaseStream.CopyTo(h264);
+        Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i testsrc=s=64x48 -frames 50 -f h264 -") { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.BaseStream.CopyTo(h264);
         var d = new H264Decoder { OnFrameBgr = (w, h, bgr) => frame = bgr };
         Assert.True(d.Start(64, 48, Ffmpeg.Path())); d.Feed(h264.ToArray(), 0, (int)h264.Length);
         Pump(() => frame != null); Assert.Equal(64 * 48 * 3, frame.Length);
