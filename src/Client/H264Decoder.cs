@@ -15,13 +15,14 @@ namespace GarteDor.Client
         Thread _rd;
         volatile bool _stop;
         int _w, _h;
+        string _ff;
 
         public bool Start(int w, int h, string ffmpeg)
         {
             // The BGR frame buffer is w*h*3 bytes; sizes whose product would overflow an int are
             // refused, e.g. 65535x65535 gives about 12.9 billion.
             if (w <= 0 || h <= 0 || (long)w * h * 3 > int.MaxValue) return false;
-            _w = w; _h = h;
+            _w = w; _h = h; _ff = ffmpeg;
             try
             {
                 // -probesize réduit + flags low_delay => moins de latence en décodage streaming
@@ -44,7 +45,7 @@ namespace GarteDor.Client
         // alimente avec une frame H.264 Annex-B (telle que reçue du serveur)
         public void Feed(byte[] h264, int off, int len)
         {
-            try { _in.Write(h264, off, len); _in.Flush(); } catch { }
+            try { _in.Write(h264, off, len); _in.Flush(); } catch { if (!_stop) { Dispose(); _stop = false; Start(_w, _h, _ff); } }
         }
 
         /// <summary>

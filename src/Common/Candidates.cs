@@ -16,7 +16,7 @@ namespace GarteDor.Common
             return l;
         }
 
-        // null sauf pour "ip:port" écrit en entier (pas "1.2:80")
+        // null sauf pour "ip:port" écrit en entier
         public static IPEndPoint Parse(string s)
         {
             int i = s == null ? -1 : s.LastIndexOf(':'), port; IPAddress a;

@@ -15,7 +15,7 @@ namespace GarteDor.Common
             {
                 var req = new byte[20];
                 new Random().NextBytes(req);
-                new byte[] { 0, 1, 0, 0, 0x21, 0x12, 0xA4, 0x42 }.CopyTo(req, 0); // Binding, longueur 0, cookie, transaction au hasard
+                new byte[] { 0, 1, 0, 0, 0x21, 0x12, 0xA4, 0x42 }.CopyTo(req, 0); // Binding, longueur 0, cookie
                 udp.Client.ReceiveTimeout = timeoutMs;
                 udp.Send(req, 20, host, port);
                 IPEndPoint from = null;
