@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -42,7 +44,7 @@ namespace GarteDor.Client
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            new Thread(() => GarteDor.Common.Updater.AutoUpdate("rilopos-rdp-client", VERSION, null)) { IsBackground = true }.Start();
+            new Thread(() => Updater.AutoUpdate("rilopos-rdp-client", VERSION, null)) { IsBackground = true }.Start();
 
             if (string.IsNullOrEmpty(room)) room = PromptForm.Ask();
             if (string.IsNullOrEmpty(room)) return;
@@ -129,14 +131,14 @@ namespace GarteDor.Client
             d.Feed(msg, 4, msg.Length - 4);
         }
 
-        static void OnSignal(System.Collections.Generic.Dictionary<string, object> m)
+        static void OnSignal(Dictionary<string, object> m)
         {
             if (Json.Str(m, "type") != "endpoint") return;
             int n = 0;
             object candsObj;
-            if (m.TryGetValue("cands", out candsObj) && candsObj is System.Collections.IEnumerable)
+            if (m.TryGetValue("cands", out candsObj) && candsObj is IEnumerable)
             {
-                foreach (var o in (System.Collections.IEnumerable)candsObj)
+                foreach (var o in (IEnumerable)candsObj)
                 {
                     var ep = Candidates.Parse(o == null ? null : o.ToString());
                     if (ep != null) { _link.AddCandidate(ep); n++; }
@@ -159,9 +161,9 @@ namespace GarteDor.Client
             try { sig.Send(new { type = "endpoint", cands = cands.ToArray(), h264 = Ffmpeg.Available }); } catch { }
         }
 
-        static System.Collections.Generic.Dictionary<string, string> ParseQuery(string url)
+        static Dictionary<string, string> ParseQuery(string url)
         {
-            var d = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // "riloposrdp://host/path?a=b&c=d" OU "scheme?..." : on coupe sur le premier '?'
             int q = url.IndexOf('?');
             if (q < 0) return d;
@@ -175,9 +177,9 @@ namespace GarteDor.Client
             }
             return d;
         }
-        static System.Collections.Generic.Dictionary<string, string> ParseArgs(string[] args)
+        static Dictionary<string, string> ParseArgs(string[] args)
         {
-            var d = new System.Collections.Generic.Dictionary<string, string>();
+            var d = new Dictionary<string, string>();
             for (int i = 0; i < args.Length; i++)
                 if (args[i].StartsWith("--"))
                 {
@@ -188,7 +190,7 @@ namespace GarteDor.Client
                 }
             return d;
         }
-        static string Get(System.Collections.Generic.Dictionary<string, string> d, string k, string def)
+        static string Get(Dictionary<string, string> d, string k, string def)
         {
             string v; return d.TryGetValue(k, out v) ? v : def;
         }
