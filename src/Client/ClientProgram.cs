@@ -154,8 +154,7 @@ namespace GarteDor.Client
         // Envoie tous mes candidats et la capacité H.264
         static void SendEndpoint(Signaling sig)
         {
-            int port = ((IPEndPoint)_link.Socket.Client.LocalEndPoint).Port;
-            var cands = Candidates.Build(port, _public);
+            var cands = Candidates.Build(((IPEndPoint)_link.Socket.Client.LocalEndPoint).Port, _public);
             // Nothing is sent when no local or public candidate exists.
             if (cands.Count == 0) return;
             try { sig.Send(new { type = "endpoint", cands = cands.ToArray(), h264 = Ffmpeg.Available }); } catch { }
@@ -167,8 +166,7 @@ namespace GarteDor.Client
             // "riloposrdp://host/path?a=b&c=d" OU "scheme?..." : on coupe sur le premier '?'
             int q = url.IndexOf('?');
             if (q < 0) return d;
-            var qs = url.Substring(q + 1);
-            foreach (var kv in qs.Split('&'))
+            foreach (var kv in url.Substring(q + 1).Split('&'))
             {
                 int e = kv.IndexOf('=');
                 // Pairs without '=' or with an empty key are skipped; later duplicates overwrite

@@ -26,13 +26,11 @@ namespace GarteDor.Client
             try
             {
                 // -probesize réduit + flags low_delay => moins de latence en décodage streaming
-                string argsIn = "-hide_banner -loglevel error -probesize 32 -flags low_delay -f h264 -i pipe:0 -f rawvideo -pix_fmt bgr24 pipe:1";
-                var psi = new ProcessStartInfo(ffmpeg, argsIn)
+                _p = Process.Start(new ProcessStartInfo(ffmpeg, "-hide_banner -loglevel error -probesize 32 -flags low_delay -f h264 -i pipe:0 -f rawvideo -pix_fmt bgr24 pipe:1")
                 {
                     RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                     UseShellExecute = false, CreateNoWindow = true
-                };
-                _p = Process.Start(psi);
+                });
                 _in = _p.StandardInput.BaseStream;
                 _rd = new Thread(ReadLoop) { IsBackground = true, Name = "h264-dec-out" };
                 _rd.Start();
